@@ -48,7 +48,7 @@ public static class SourceControl
 		List<AssetItem> originalAssets = BuildAssetsListFromHistory(repositoryCommitHistory);
 
 		CommitRecord commitRecord = CreateDifferenceCommitRecord(originalAssets, changedAssets);
-		// The version is the local maximum plus one, for example 7 after versions 1 to 7. An empty
+		// The version is the local maximum plus one, for example 8 after versions 1 to 7. An empty
 		// history gives 1.
 		commitRecord.Version = repositoryCommitHistory.CommitRecords.Any() ? repositoryCommitHistory.CommitRecords.Max(c => c.Version) + 1 : 1;
 		commitRecord.UserName = System.Environment.UserName;
@@ -172,7 +172,8 @@ public static class SourceControl
 			}
 		}
 		
-		ApplyCommitRecord(repositoryPath, localPath, repositoryCommitRecord);
+		if (repositoryCommitRecord.HasChanges)
+			ApplyCommitRecord(repositoryPath, localPath, repositoryCommitRecord);
 		// After the update, the local history is replaced by the full repository history,
 		// including records whose actions were skipped.
 		SaveCommitHistory(repositoryCommitHistory, localPath);

@@ -1,0 +1,6 @@
+public enum Action
+{
+	Add,
+	Change,
+	Delete
+}
