@@ -116,16 +116,18 @@ public static class SourceControl
 		}
 	}
 
+	// A serializer built with extra types is not cached by the framework, so it is made once.
+	private static readonly XmlSerializer historySerializer = new XmlSerializer(typeof(CommitHistory), new Type[] { typeof(CommitRecord), typeof(AssetItem) });
+
 	public static CommitHistory GetRepositoryHistory(string repositoryPath)
 	{
 		string historyFile = System.IO.Path.Combine(repositoryPath, "history");
-		var serializer = new XmlSerializer(typeof(CommitHistory), new Type[] { typeof(CommitRecord), typeof(AssetItem) });
 
 		if (File.Exists(historyFile))
 		{
 			using (var filestream = File.OpenRead(historyFile))
 			{
-				return serializer.Deserialize(filestream) as CommitHistory;
+				return historySerializer.Deserialize(filestream) as CommitHistory;
 			}
 		}
 		else
@@ -202,11 +204,16 @@ public static class SourceControl
 				else if (action.Type == Action.Change)
 				{
 					flattenedRecord.Actions.RemoveAll(a => a.Type == Action.Delete && a.Asset.RelativePath == action.Asset.RelativePath);
-					// A Change after an Add or an earlier Change is not recorded again; the first
-					// recorded action for the path stands.
+					// A Change after an Add or an earlier Change keeps the first action's type but
+					// takes the newer asset, so the merged record holds the latest hash.
 					if (!flattenedRecord.Actions.Any(a => a.Type == Action.Add && a.Asset.RelativePath == action.Asset.RelativePath) && !flattenedRecord.Actions.Any(a => a.Type == Action.Change && a.Asset.RelativePath == action.Asset.RelativePath))
 					{
 						flattenedRecord.Actions.Add(action);
+					}
+					else
+					{
+						int index = flattenedRecord.Actions.FindIndex(a => a.Asset.RelativePath == action.Asset.RelativePath);
+						flattenedRecord.Actions[index] = new CommitAction() { Asset = action.Asset, Type = flattenedRecord.Actions[index].Type };
 					}
 				}
 				else if (action.Type == Action.Delete)
@@ -490,11 +497,12 @@ public static class SourceControl
 				// Hashing starts from the beginning of the file. The MD5 digest is written as 32
 				// lowercase hex characters, two per byte.
 				stream.Seek(0, System.IO.SeekOrigin.Begin);
-				MD5 md5 = System.Security.Cryptography.MD5.Create();
-
-				byte[] hash = md5.ComputeHash(stream);
-				foreach (byte b in hash)
-					sb.Append(b.ToString("x2"));
+				using (MD5 md5 = System.Security.Cryptography.MD5.Create())
+				{
+					byte[] hash = md5.ComputeHash(stream);
+					foreach (byte b in hash)
+						sb.Append(b.ToString("x2"));
+				}
 
 				stream.Seek(0, System.IO.SeekOrigin.Begin);
 			}

@@ -130,6 +130,11 @@ public class SourceControlTests : IDisposable
 		Assert.Equal(Action.Change, conflict.LocalAction.Type);
 		Assert.Equal(Action.Change, conflict.RepositoryAction.Type);
 		Assert.Null(conflict.ApplyRepository);
+
+		// A later repository version with the same edit as the local one ends the conflict.
+		Write(local, "a.txt", "theirs");
+		Commit(local);
+		Assert.Empty(SourceControl.CheckForConflicts(other, repository));
 	}
 
 	[Fact]
