@@ -43,14 +43,14 @@ public static class SourceControl
 	// Create a commit record based on asset differences between a given folder and it's latest version on the repository
 	public static CommitRecord CreateCommitRecord(string localPath)
 	{
-		CommitHistory repositoryCommitHistory = GetRepositoryHistory(localPath);
+		CommitHistory localCommitHistory = GetRepositoryHistory(localPath);
 		List<AssetItem> changedAssets = GetAllAssetsUnderPath(localPath);
-		List<AssetItem> originalAssets = BuildAssetsListFromHistory(repositoryCommitHistory);
+		List<AssetItem> originalAssets = BuildAssetsListFromHistory(localCommitHistory);
 
 		CommitRecord commitRecord = CreateDifferenceCommitRecord(originalAssets, changedAssets);
 		// The version is the local maximum plus one, for example 8 after versions 1 to 7. An empty
 		// history gives 1.
-		commitRecord.Version = repositoryCommitHistory.CommitRecords.Any() ? repositoryCommitHistory.CommitRecords.Max(c => c.Version) + 1 : 1;
+		commitRecord.Version = localCommitHistory.CommitRecords.Any() ? localCommitHistory.CommitRecords.Max(c => c.Version) + 1 : 1;
 		commitRecord.UserName = System.Environment.UserName;
 
 		return commitRecord;
