@@ -98,7 +98,6 @@ public static class SourceControl
 
 	public static List<CommitRecord> GetPendingUpdates(string localPath, string repositoryPath)
 	{
-		List<CommitRecord> updates = new List<CommitRecord>();
 		CommitHistory localCommitHistory = GetRepositoryHistory(localPath);
 		CommitHistory repositoryCommitHistory = GetRepositoryHistory(repositoryPath);
 
@@ -112,7 +111,7 @@ public static class SourceControl
 		}
 		else
 		{
-			return updates;
+			return new List<CommitRecord>();
 		}
 	}
 
