@@ -465,12 +465,12 @@ public static class SourceControl
 				}
 				else if (action.Type == Action.Delete)
 				{
-					// Changes update the stored item in place, so the items inside the loaded
-					// history objects are changed too.
 					originalAssets.RemoveAll(a => a.RelativePath == action.Asset.RelativePath);
 				}
 				else if (action.Type == Action.Change)
 				{
+					// Changes update the stored item in place, so the items inside the loaded
+					// history objects are changed too.
 					foreach (AssetItem originalAsset in originalAssets)
 					{
 						if (action.Asset.RelativePath == originalAsset.RelativePath)
